@@ -401,21 +401,21 @@ namespace talnenia.Common
             Items = ReadData();
         }
 
-        public string ProductVersion { set { SetProperty<string>(value); } }
+        public string ProductVersion { get { return GetProperty<string>(""); } set { SetProperty<string>(value); } }
         public bool FirstTimeUse { get { return GetProperty<bool>(true); } set { SetProperty<bool>(value); } }
 
         public bool IsEmailActivation { get { return GetProperty<bool>(true); } set { SetProperty<bool>(value); } }
         public DateTime AVDefsUpdateTime { get { return GetProperty<DateTime>(DateTime.MinValue); } set { SetProperty<DateTime>(value); } }
         public DateTime EntitlementUpdateTime { get { return GetProperty<DateTime>(DateTime.MinValue); } set { SetProperty<DateTime>(value); } }
         public int ActivationErrorCode { get { return GetProperty<int>(0); } set { SetProperty<int>(value); } }
-        public string OldLanguage { set { SetProperty<string>(value); } }
-        public string Language { set { SetProperty<string>(value); } }
+        public string OldLanguage { get { return GetProperty<string>(""); } set { SetProperty<string>(value); } }
+        public string Language { get { return GetProperty<string>(""); } set { SetProperty<string>(value); } }
         public string Entitlement { set { SetProperty<string>(value); } }
         public string SDKProfile { set { SetProperty<string>(value); } }
         public string SDKProfileId { set { SetProperty<string>(value); } }
         public DateTime ProductUpdateDate { get { return GetProperty<DateTime>(DateTime.MinValue); } set { SetProperty<DateTime>(value); } }
         public bool IsSNValid { get { return GetProperty<bool>(true); } set { SetProperty<bool>(value); } }
-        public string MACAddress { set { SetProperty<string>(value); } }
+        public string MACAddress { get { return GetProperty<string>(""); } set { SetProperty<string>(value); } }
 
         public int RepairCount { get { return GetProperty<int>(0); } set { SetProperty<int>(value); } }
         public DateTime ToasterNextStartDateTimeString { get { return GetProperty<DateTime>(DateTime.MinValue); } set { SetProperty<DateTime>(value); } }

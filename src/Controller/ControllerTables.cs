@@ -1,5 +1,4 @@
 using talnenia.Common;
-using talnenia.Common.Settings;
 
 namespace talnenia.Controller
 {

@@ -10,7 +10,6 @@ using System.Diagnostics;
 using System.Management;
 
 using talnenia.Common;
-using talnenia.Common.Settings;
 
 using Newtonsoft.Json;
 
@@ -71,7 +70,7 @@ namespace talnenia.Controller
                     {
                         serialNumber = EntitlementController.RegistrationToken.ToString();
                     }
-                    deviceID = AppData.MACAddress;
+                    deviceID = Settings.AppData.MACAddress;
                 }
                 catch
                 {

@@ -1,0 +1,10 @@
+namespace talnenia.EntitlementDefinitions.TUDs
+{
+    public class TUDRequest
+    {
+    }
+
+    public class TUDResponse
+    {
+    }
+}

@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Linq;
+using Microsoft.Win32;
+using talnenia.Common;
+using talnenia.Controller;
+using Xunit;
+
+namespace talnenia.Tests
+{
+    [Collection("backend")]
+    public class StartTests
+    {
+        private readonly BackendFixture fixture;
+
+        public StartTests(BackendFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        [Fact]
+        public void InitializeRegistersTheAppFixesBrowserEmulationAndRunsItsTimers()
+        {
+            fixture.Entitle();
+
+            Controller.Controller.Instance.Initialize("SystemMechanic.EXE", true);
+
+            using (var root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(ApplicationConstants.AppRegistryRootPath))
+            {
+                Assert.Contains("systemmechanic.exe", (string[])root.GetValue("RegisteredApps"));
+            }
+            Assert.Equal(BrowserHelper.GetEmbVersion(), Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION", AppDomain.CurrentDomain.FriendlyName, null));
+
+            Assert.True(BackendFixture.WaitFor(() => fixture.StubCalls().Contains("ActiveSync.exe -app SystemMechanic.exe -checkforupdate -activesync")));
+            Assert.True(BackendFixture.WaitFor(() => fixture.StubCalls().Contains("schtasks /Change /TN talneniaActiveSync /RI 1440")));
+            string calls = fixture.StubCalls();
+            Assert.Contains("schtasks /Create /F /SC DAILY /TN talneniaActiveSync /TR \"" + Path.Combine(TalneniaFolderPaths.AppLocation, "ActiveSync.exe") + "\" -app SystemMechanic.exe -activesync", calls);
+            Assert.Contains("schtasks /Delete /F /TN talneniaActiveMessenger", calls);
+        }
+
+        [Fact]
+        public void StartSmartInstallerRunsTheUpdaterAndStartAnAppNeverThrows()
+        {
+            Controller.Controller.Instance.StartSmartInstaller("-example");
+            Assert.Contains("ActiveSync.exe -app SystemMechanic.exe -example", fixture.StubCalls());
+
+            string marker = Path.Combine(fixture.Folder, "started-app.txt");
+            string script = Path.Combine(fixture.Folder, "app.sh");
+            File.WriteAllText(script, "#!/bin/sh\necho \"$@\" > " + marker + "\n");
+            BackendFixture.Run("chmod", "+x " + script);
+            Controller.Controller.Instance.StartAnApp(script, "one two");
+            Assert.True(BackendFixture.WaitFor(() => File.Exists(marker) && File.ReadAllText(marker).Trim() == "one two"));
+
+            Controller.Controller.Instance.StartAnApp(Path.Combine(fixture.Folder, "missing-app"), "");
+        }
+    }
+}
