@@ -245,11 +245,11 @@ namespace talnenia.Common
                                         DateTime date = new DateTime(val);
                                         // Numbers are read as ticks. 630822816000000000 is
                                         // 2000-01-01, year 2000, so it stays as its text. Only
-                                        // later dates are stored as a quoted JSON date string.
+                                        // later dates are stored, as dates that read back as such.
                                         // Small numbers such as "6" become year 1 and stay text.
                                         if (date.Year > 2000)
                                         {
-                                            items.Add(item.Name, JsonConvert.SerializeObject(date));
+                                            items.Add(item.Name, date);
                                         }
                                         else
                                         {

@@ -671,12 +671,13 @@ namespace talnenia.Controller
             // ByteSizes runs from largest to smallest and the first threshold that fits wins.
             // ResourceUtil.ByteStringFormats must use the same order and length, because the same
             // index picks the unit text. For example, 1536 gives 1536 / 1024 = 1.5 with the
-            // index-4 format. Zero or negative sizes match nothing and return an empty string.
+            // index-4 format; below one KB the count is not divided, so 5 gives 5 with "bytes".
+            // Zero or negative sizes match nothing and return an empty string.
             for (int i = 0; i < ByteSizes.Length; i++)
             {
                 if (size >= ByteSizes[i])
                 {
-                    double size1 = Math.Round((double)(size.Value / (double)ByteSizes[i]), 2);
+                    double size1 = Math.Round((double)(size.Value / (double)(ByteSizes[i] >= OneKb ? ByteSizes[i] : 1)), 2);
                     retinfo = string.Format("{0} {1}", size1, ResourceUtil.ByteStringFormats[i]);
                     break;
                 }
