@@ -72,19 +72,21 @@ namespace talnenia.Tests
             var received = new List<EntitlementResponseMessage>();
             EventHandler<EventArgs<EntitlementResponseMessage>> handler = (o, e) => received.Add(e.Item);
             EntitlementManager.Instance.GetEntitlementsByProductEvent += handler;
+            EntitlementManager.Instance.GetEcommIdEvent += handler;
             try
             {
                 var reply = new Payload();
                 reply.Messages.Add(new Message { Key = MessageKey.ENTITLEMENT_BY_PRODUCT_REQUEST_KEY, Data = JObject.FromObject(new EntitlementResponseMessage { SerialNumber = "ROUTED" }) });
                 reply.Messages.Add(new Message { Key = "UNKNOWN_KEY", Data = JObject.FromObject(new EntitlementResponseMessage()) });
+                reply.Messages.Add(new Message { Key = MessageKey.GET_ECOMMID, Data = JObject.FromObject(new EntitlementResponseMessage { SerialNumber = "ECOMM" }) });
                 EntitlementClient.Instance.ProcessResponse(reply);
             }
             finally
             {
                 EntitlementManager.Instance.GetEntitlementsByProductEvent -= handler;
+                EntitlementManager.Instance.GetEcommIdEvent -= handler;
             }
-            Assert.Single(received);
-            Assert.Equal("ROUTED", received[0].SerialNumber);
+            Assert.Equal(new[] { "ROUTED", "ECOMM" }, received.ConvertAll(r => r.SerialNumber));
             Assert.NotNull(received[0].ProductResponse);
         }
 

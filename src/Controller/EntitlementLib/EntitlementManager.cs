@@ -65,9 +65,7 @@ namespace talnenia.Controller.EntitlementLib
                 //Register all message handlers with _handlers.
 
                 EntitlementClient.Instance.RegisterHandler(MessageKey.ENTITLEMENT_REQUEST_KEY, OnEntitlementsReceived);
-                // Replies under GET_ECOMMID are routed to OnEntitlementsReceived, so they raise
-                // GetEntitlementsEvent.
-                EntitlementClient.Instance.RegisterHandler(MessageKey.GET_ECOMMID, OnEntitlementsReceived);
+                EntitlementClient.Instance.RegisterHandler(MessageKey.GET_ECOMMID, OnGetEcommIdReceived);
                 EntitlementClient.Instance.RegisterHandler(MessageKey.GET_SN_REQUEST_KEY, OnGetSNReceived);
                 EntitlementClient.Instance.RegisterHandler(MessageKey.GET_REGISTRATION_REQUEST_TOKEN, OnGetRegistrationReceived);
                 EntitlementClient.Instance.RegisterHandler(MessageKey.CREATE_SN_REQUEST_KEY, OnCreateSNReceived);
