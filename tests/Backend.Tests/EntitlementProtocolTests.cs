@@ -104,6 +104,16 @@ namespace talnenia.Tests
         }
 
         [Fact]
+        public void AnActivationErrorWithoutANumericCodeStoresTwoOrZero()
+        {
+            var activationError = typeof(EntitlementController).GetMethod("ActivationErrorResponse", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            activationError.Invoke(EntitlementController.Instance, new object[] { null, null });
+            Assert.Equal(2, Settings.AppData.ActivationErrorCode);
+            activationError.Invoke(EntitlementController.Instance, new object[] { null, new EventArgs<Dictionary<string, string>>(new Dictionary<string, string> { { "code", "abc" } }) });
+            Assert.Equal(0, Settings.AppData.ActivationErrorCode);
+        }
+
+        [Fact]
         public void CreateEntitlementKeepsOnlyTheHostWhenTheServerRefuses()
         {
             var errors = new List<Dictionary<string, string>>();
