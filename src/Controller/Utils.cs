@@ -463,16 +463,7 @@ namespace talnenia.Controller
         /// </sumary>
         public static string GetCurrentProductVersion()
         {
-            string productVersion = "";
-            string installLoc = CommonUtil.GetUninstallRegistryValue(AppProperties.Instance.UninstallRegPath, "InstallLocation");
-            if (!string.IsNullOrEmpty(installLoc))
-            {
-                string executable = Path.Combine(installLoc, AppProperties.Instance.ExecutableName);
-                if (File.Exists(executable))
-                {
-                    productVersion = FileVersionInfo.GetVersionInfo(executable).ProductVersion;
-                }
-            }
+            string productVersion = CommonUtil.GetExecutableVersion(AppProperties.Instance.UninstallRegPath, AppProperties.Instance.ExecutableName);
             if (string.IsNullOrEmpty(productVersion))
             {
                 // Falls back to this assembly's version when the install location, the executable
