@@ -243,11 +243,12 @@ namespace talnenia.Common
                                     if (Int64.TryParse(item.Value, out val))
                                     {
                                         DateTime date = new DateTime(val);
-                                        // Numbers are read as ticks. 630822816000000000 is
-                                        // 2000-01-01, year 2000, so it stays as its text. Only
-                                        // later dates are stored, as dates that read back as such.
-                                        // Small numbers such as "6" become year 1 and stay text.
-                                        if (date.Year > 2000)
+                                        // A number for a DateTime property is read as ticks.
+                                        // 630822816000000000 is 2000-01-01, year 2000, so it stays
+                                        // as its text. Only later dates are stored, as dates that
+                                        // read back as such. Numbers for other properties, such as
+                                        // "6" or a long that holds ticks, stay text.
+                                        if (prop.PropertyType == typeof(DateTime) && date.Year > 2000)
                                         {
                                             items.Add(item.Name, date);
                                         }
