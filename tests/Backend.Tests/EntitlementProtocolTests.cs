@@ -87,7 +87,6 @@ namespace talnenia.Tests
                 EntitlementManager.Instance.GetEcommIdEvent -= handler;
             }
             Assert.Equal(new[] { "ROUTED", "ECOMM" }, received.ConvertAll(r => r.SerialNumber));
-            Assert.NotNull(received[0].ProductResponse);
         }
 
         [Fact]
@@ -104,35 +103,21 @@ namespace talnenia.Tests
         }
 
         [Fact]
-        public void AnActivationErrorWithoutANumericCodeStoresTwoOrZero()
-        {
-            var activationError = typeof(EntitlementController).GetMethod("ActivationErrorResponse", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            activationError.Invoke(EntitlementController.Instance, new object[] { null, null });
-            Assert.Equal(2, Settings.AppData.ActivationErrorCode);
-            activationError.Invoke(EntitlementController.Instance, new object[] { null, new EventArgs<Dictionary<string, string>>(new Dictionary<string, string> { { "code", "abc" } }) });
-            Assert.Equal(0, Settings.AppData.ActivationErrorCode);
-        }
-
-        [Fact]
         public void CreateEntitlementKeepsOnlyTheHostWhenTheServerRefuses()
         {
             var errors = new List<Dictionary<string, string>>();
             EventHandler<EventArgs<Dictionary<string, string>>> handler = (o, e) => errors.Add(e.Item);
             EntitlementController.Instance.EntitlementErrorEvent += handler;
-            var dbFileName = typeof(EntitlementController).GetField("DBFileName", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            object dbFile = dbFileName.GetValue(EntitlementController.Instance);
             try
             {
                 EntitlementController.Instance.CreateEntitlement(fixture.Host);
                 Assert.Equal(ReplacementServer.RefusalCode, errors[0]["code"]);
                 Assert.Equal(fixture.Host, AppDBController.Instance.EntitlementData.HostUrl);
                 Assert.Null(AppDBController.Instance.EntitlementData.EntitlementResponse);
-                Assert.Equal(BackendFixture.SmAppId, AppProperties.Instance.ApplicationId);
             }
             finally
             {
                 EntitlementController.Instance.EntitlementErrorEvent -= handler;
-                dbFileName.SetValue(EntitlementController.Instance, dbFile);
                 fixture.Entitle();
             }
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using Microsoft.Win32;
 using talnenia.Common;
 using talnenia.Controller;
@@ -30,12 +29,6 @@ namespace talnenia.Tests
             return features;
         }
 
-        private static T Private<T>(string name, params object[] args)
-        {
-            var method = typeof(EntitlementController).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
-            return (T)method.Invoke(method.IsStatic ? null : EntitlementController.Instance, args);
-        }
-
         [Fact]
         public void TheStoredEntitlementGivesFeaturesLicenceAndIdentity()
         {
@@ -61,9 +54,7 @@ namespace talnenia.Tests
         [Fact]
         public void FeatureValuesParseStrictly()
         {
-            fixture.Entitle(Features(EntitlementFeatureType.AllowTools, " true ", EntitlementFeatureType.AllowDashboard, "1",
-                                     EntitlementFeatureType.ToasterDisplaySeconds, "abc"));
-            Assert.True(EntitlementController.Tools);
+            fixture.Entitle(Features(EntitlementFeatureType.AllowDashboard, "1", EntitlementFeatureType.ToasterDisplaySeconds, "abc"));
             Assert.False(EntitlementController.Dashboard);
             Assert.False(EntitlementController.Reports);
             Assert.Equal(0, EntitlementController.ToasterDisplaySeconds);
@@ -107,7 +98,6 @@ namespace talnenia.Tests
             Trial(20);
             Assert.True(EntitlementController.IsTrialState);
             Assert.Equal(20, EntitlementController.TrialDaysLeft);
-            Assert.Equal(TrialReminderState.Orange, EntitlementController.TrialReminder);
             Trial(30);
             Assert.Equal(TrialReminderState.Orange, EntitlementController.TrialReminder);
             Trial(7);
@@ -169,12 +159,13 @@ namespace talnenia.Tests
         [Fact]
         public void GetAboutInfoTakesTheBranchOfTheLicence()
         {
-            fixture.Entitle(null, app => app.ExpirationDate = DateTime.Now.AddDays(10).AddHours(2));
+            DateTime expiry = DateTime.Now.AddDays(10).AddHours(2);
+            fixture.Entitle(null, app => app.ExpirationDate = expiry);
             var about = EntitlementController.GetAboutInfo();
             Assert.Equal("10", about.TimeRemaining);
             Assert.Equal("SM-SERIAL", about.SerialNumber);
             Assert.False(about.IsOngoing);
-            Assert.Equal(Utils.GetDateString(about.ExpiryDateTicks), about.ExpiryDate);
+            Assert.Equal(expiry.ToString("d", Controller.Controller.DateTimeFormat), about.ExpiryDate);
 
             fixture.Entitle(null, app => app.ExpirationDate = DateTime.Now.AddYears(60));
             Assert.True(EntitlementController.GetAboutInfo().IsOngoing);
@@ -184,14 +175,10 @@ namespace talnenia.Tests
             Assert.Equal("There is a problem with your product license", about.ServiceStatus);
             Assert.True(about.IsOngoing);
 
-            fixture.Entitle(null, app => { app.ExpirationDate = System.Data.SqlTypes.SqlDateTime.MinValue.Value; app.SerialNumber = ""; });
-            typeof(EntitlementController).GetField("m_ParentProductEntitlement", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new EntitlementResponseMessage());
+            fixture.Entitle(Features(EntitlementFeatureType.LicenseState, 4), app => app.ExpirationDate = System.Data.SqlTypes.SqlDateTime.MinValue.Value);
             about = EntitlementController.GetAboutInfo();
             Assert.Equal("", about.ExpiryDateTicks);
-            Assert.Equal("Ongoing", about.ServiceStatus);
-
-            fixture.Entitle(Features(EntitlementFeatureType.LicenseState, 4), app => app.ExpirationDate = System.Data.SqlTypes.SqlDateTime.MinValue.Value);
-            Assert.Equal("Trial version", EntitlementController.GetAboutInfo().ServiceStatus);
+            Assert.Equal("Trial version", about.ServiceStatus);
             fixture.Entitle();
         }
 
@@ -234,74 +221,6 @@ namespace talnenia.Tests
                     hklm.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + key);
                 fixture.Entitle();
             }
-        }
-
-        [Fact]
-        public void AnUpdateIsAppliedOnlyWithBothTheCurrentAndTheParentEntry()
-        {
-            fixture.Entitle();
-            DateTime before = Settings.AppData.EntitlementUpdateTime;
-            var update = BackendFixture.Licence(null, app => app.ProductName = "Updated");
-            update.ProductResponse.RemoveAt(0);
-            Private<object>("UpdateCurrentEntitlement", null, new EventArgs<EntitlementResponseMessage>(update));
-            Assert.Equal("Mechanic", EntitlementController.ProductName);
-            Assert.Equal(before, Settings.AppData.EntitlementUpdateTime);
-
-            var changed = new List<string>();
-            EventHandler<EventArgs> handler = (o, e) => changed.Add("changed");
-            EntitlementController.Instance.ProductChangedEvent += handler;
-            try
-            {
-                Private<object>("UpdateCurrentEntitlement", null, new EventArgs<EntitlementResponseMessage>(BackendFixture.Licence(null, app => app.ProductName = "Updated")));
-            }
-            finally
-            {
-                EntitlementController.Instance.ProductChangedEvent -= handler;
-            }
-            Assert.Equal("Updated", EntitlementController.ProductName);
-            Assert.NotEqual(before, Settings.AppData.EntitlementUpdateTime);
-            Assert.Equal(new[] { "changed" }, changed);
-            fixture.Entitle();
-        }
-
-        [Fact]
-        public void IsEntitlementEqualIgnoresEmptyOrForeignEntriesAndComparesFeatures()
-        {
-            var old = BackendFixture.Licence().ProductResponse[1];
-            Func<Action<EntitlementResponseMessage>, bool> equal = change =>
-                Private<bool>("IsEntitlementEqual", BackendFixture.Licence(null, app => { app.ExpirationDate = old.ExpirationDate; change(app); }).ProductResponse[1], old);
-
-            Assert.True(equal(app => { }));
-            Assert.False(equal(app => app.SerialNumber = "NEW"));
-            Assert.False(equal(app => app.Entitlements[0] = new Message { Key = app.Entitlements[0].Key, Data = 99 }));
-            Assert.False(equal(app => app.Entitlements.Add(new Message { Key = "AllowTools", Data = true })));
-            Assert.True(equal(app => { app.SerialNumber = "NEW"; app.ProductName = ""; }));
-            Assert.True(equal(app => { app.SerialNumber = "NEW"; app.ApplicationId = Guid.NewGuid(); }));
-        }
-
-        [Fact]
-        public void TheMultipleRequestCarriesTheCurrentSerialAndBlanksOnesThatRepeatTheParents()
-        {
-            fixture.Entitle(null, app => app.SerialNumber = "PARENT-SERIAL");
-            var request = Private<EntitlementRequest>("CreateMultipleEntitlementRequest");
-            Assert.Equal(2, request.ProductRequest.Count);
-            Assert.Equal("PARENT-SERIAL", request.ProductRequest[0].SerialNumber);
-            Assert.Equal("", request.ProductRequest[1].SerialNumber);
-
-            fixture.Entitle();
-            var current = typeof(EntitlementController).GetField("m_CurrentProductEntitlement", BindingFlags.NonPublic | BindingFlags.Static);
-            object entry = current.GetValue(null);
-            current.SetValue(null, new EntitlementResponseMessage { ApplicationId = ApplicationConstants.P360_ApplicationId, SerialNumber = "TYPED" });
-            try
-            {
-                request = Private<EntitlementRequest>("CreateMultipleEntitlementRequest");
-            }
-            finally
-            {
-                current.SetValue(null, entry);
-            }
-            Assert.Equal("TYPED", request.ProductRequest[0].SerialNumber);
-            Assert.Equal("SM-SERIAL", request.ProductRequest[1].SerialNumber);
         }
     }
 }

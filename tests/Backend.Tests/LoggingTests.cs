@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using talnenia.Common;
 using talnenia.Controller;
@@ -56,16 +57,20 @@ namespace talnenia.Tests
             Assert.Contains("info-high-" + id, log);
             Assert.DoesNotContain("wrapped-" + id, log);
             Assert.Contains("debug-" + id, log);
+            // A line for the empty message would hold only its time stamp.
+            Assert.DoesNotMatch(new Regex(@"(?m)^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3} *\r?$"), log);
         }
 
         [Fact]
         public void AnExternalLoggerTakesEveryMessageUnfiltered()
         {
+            string id = Guid.NewGuid().ToString("N");
             var received = new List<string>();
             Controller.Controller.ExternalLogger = (message, category, priority) => { received.Add(message + "/" + category + "/" + priority); return 0; };
             try
             {
                 Controller.Controller.Log("quiet", LogCategory.Info, LogPriority.Low);
+                Controller.Controller.Log("external-" + id, LogCategory.Exception, LogPriority.Low);
                 Controller.Controller.Log("failed", new Exception("inner"), LogCategory.Exception, LogPriority.Medium);
             }
             finally
@@ -75,7 +80,8 @@ namespace talnenia.Tests
             Assert.Contains("quiet/2/3", received);
             Assert.Contains("failed/1/2", received);
             Assert.Contains("inner/1/2", received);
-            Assert.DoesNotContain("quiet", LogText());
+            Assert.Contains("external-" + id + "/1/3", received);
+            Assert.DoesNotContain("external-" + id, LogText());
         }
 
         [Fact]

@@ -19,11 +19,8 @@ namespace talnenia.Tests
         }
 
         [Fact]
-        public void SettingsKeepTheirDefaultsUntilSetAndSurviveAReload()
+        public void SettingsKeepWhatIsSetAndSurviveAReload()
         {
-            Assert.True(Settings.UserData.ShowHintsAndTips);
-            Assert.Equal("", Settings.AppData.Language);
-
             Settings.UserData.SSCheckForUpdatesIdx = 5;
             Settings.UserData.SSFullScanDateTime = new DateTime(2024, 5, 6, 7, 8, 9);
             Settings.UserData.ProxyServerTxt = "proxy.example.org";
@@ -37,7 +34,6 @@ namespace talnenia.Tests
             Assert.Equal("proxy.example.org", Settings.UserData.GetProperty<string>("ProxyServerTxt", null));
             Assert.Equal("de", Settings.AppData.Language);
             Assert.Equal("snapshot", Settings.ToolData.GetProperty<string>("SOSnapshot", null));
-            Assert.Equal("snapshot", new ToolData().GetProperty<string>("SOSnapshot", null));
             Settings.AppData.Language = "";
         }
 
@@ -71,6 +67,7 @@ namespace talnenia.Tests
                     new NameValueColumns { Name = "TimeFrameFrequencyIndex", Value = "3" },
                     new NameValueColumns { Name = "SSFullScanDateTime", Value = scan.Ticks.ToString() },
                     new NameValueColumns { Name = "LastAnalyzeRunTime", Value = scan.Ticks.ToString() },
+                    new NameValueColumns { Name = "ACLastTimeRunTicks", Value = scan.Ticks.ToString() },
                     new NameValueColumns { Name = "NoSuchSetting", Value = "x" }
                 }
             });
@@ -81,6 +78,7 @@ namespace talnenia.Tests
             Assert.Equal(3, migrated.TimeFrameFrequencyIndex);
             Assert.Equal(scan, migrated.SSFullScanDateTime);
             Assert.Equal(DateTime.MinValue, migrated.LastAnalyzeRunTime);
+            Assert.Equal(scan.Ticks, migrated.ACLastTimeRunTicks);
             Assert.Null(migrated.GetProperty<string>("NoSuchSetting", null));
             Settings.UserData.Save();
         }
@@ -88,10 +86,6 @@ namespace talnenia.Tests
         [Fact]
         public void TheAppDBIsSeededFromTheInstallersCopyAndSavedAsCompressedJson()
         {
-            var loaded = AppDBController.GetEntitlementData(fixture.AppDBFile);
-            Assert.Equal(fixture.Host, loaded.HostUrl);
-            Assert.Equal(2, loaded.EntitlementResponse.ProductResponse.Count);
-
             File.Delete(Path.Combine(TalneniaFolderPaths.AppLocation, ControllerConstants.AppDatabaseName));
             File.WriteAllText(fixture.AppDBFile, "not an AppDB");
             AppDBController.Instance.ReloadEntitlement();

@@ -22,14 +22,27 @@ namespace talnenia.Tests
         public void InitializeRegistersTheAppFixesBrowserEmulationAndRunsItsTimers()
         {
             fixture.Entitle();
-
-            Controller.Controller.Instance.Initialize("SystemMechanic.EXE", true);
+            const string emulation = @"Software\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION";
+            using (var root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(ApplicationConstants.AppRegistryRootPath, true))
+                root?.DeleteValue("RegisteredApps", false);
+            using (var key = Registry.CurrentUser.OpenSubKey(emulation, true))
+                key?.DeleteValue(AppDomain.CurrentDomain.FriendlyName, false);
+            Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Internet Explorer", "svcVersion", "11.0.9600");
+            try
+            {
+                Controller.Controller.Instance.Initialize("SystemMechanic.EXE", true);
+            }
+            finally
+            {
+                using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer", true))
+                    key.DeleteValue("svcVersion");
+            }
 
             using (var root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(ApplicationConstants.AppRegistryRootPath))
             {
                 Assert.Contains("systemmechanic.exe", (string[])root.GetValue("RegisteredApps"));
             }
-            Assert.Equal(BrowserHelper.GetEmbVersion(), Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION", AppDomain.CurrentDomain.FriendlyName, null));
+            Assert.Equal(11001, Registry.GetValue(@"HKEY_CURRENT_USER\" + emulation, AppDomain.CurrentDomain.FriendlyName, null));
 
             Assert.True(BackendFixture.WaitFor(() => fixture.StubCalls().Contains("ActiveSync.exe -app SystemMechanic.exe -checkforupdate -activesync")));
             Assert.True(BackendFixture.WaitFor(() => fixture.StubCalls().Contains("schtasks /Change /TN talneniaActiveSync /RI 1440")));
