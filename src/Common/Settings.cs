@@ -159,7 +159,7 @@ namespace talnenia.Common
             {
                 // This skips the disk write when the value is unchanged. A stored long 5 compared
                 // with int 5 is not Equal, so that case still writes.
-                if (item.Equals(value)) 
+                if (Equals(item, value)) 
                     return;
             }
             Items[propertyName] = value;
@@ -268,7 +268,7 @@ namespace talnenia.Common
                         File.Delete(fileName);
                     }
                 }
-                catch { }
+                catch { items.Clear(); }
                 finally
                 {
                     m_mutex.ReleaseMutex();
@@ -460,13 +460,13 @@ namespace talnenia.Common
         }
 
         /// <summary>
-        /// This affects memory only; the file keeps its entries until the next save, and GetAt
-        /// reloads them when Items is empty.
+        /// Empties the entries in memory and in the file.
         /// </summary>
         public void Clear()
         {
             // Remove all undo entries.
             Items.Clear();
+            SaveData(Items);
         }
 
         /// <summary>

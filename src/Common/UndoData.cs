@@ -44,9 +44,9 @@ namespace talnenia.Common
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Clear()
         {
-            // Empties the in-memory copy only; the file keeps its entries and GetAt reloads them
-            // once the copy is empty.
+            // Empties the in-memory copy and the file, so GetAt finds nothing to reload.
             Items.Clear();
+            SaveData(Items);
         }
 
         public int Count

@@ -104,10 +104,10 @@ namespace talnenia.Common
             finally
             {
                 // Any failure in this block is swallowed. That covers a missing or unreadable
-                // file, bad JSON, a tick count outside the DateTime range, or a duplicate name
-                // hitting results.Add. In that case the caller gets whatever pairs were collected
-                // up to that point. Because the delete is skipped when an exception occurs, the
-                // legacy file stays on disk and the migration is tried again on the next start.
+                // file, bad JSON, a tick count outside the DateTime range, a duplicate name
+                // hitting results.Add, or a failed delete. In that case every pair collected so
+                // far is discarded, so nothing is saved over the current settings. The legacy
+                // file stays on disk and the migration is tried again on the next start.
                 try
                 {
                     // Read in the contents of the UserData DB file, so that its contents can be migrated into the UserSettings DB file.
@@ -139,13 +139,13 @@ namespace talnenia.Common
                                     if (!legacyColumn.Name.Equals(nameof(this.LastAnalyzeRunTime)))
                                     {
                                         // What a moment...  The date/time conversions (unless this is the LastAnalyzeRunTime name/value) will
-                                        // need to be converted from being stored as ticks (real long number) to a formatted date/time
-                                        // string value...  this will be difficult to determine.
+                                        // need to be converted from being stored as ticks (real long number) to a date/time
+                                        // value...  this will be difficult to determine.
                                         long ticksValue;
                                         // Any value that parses as a long is treated as a possible
                                         // tick count. That includes small numbers such as
-                                        // combo-box indices, so the year check below is what
-                                        // separates them from dates. Booleans and other text fail
+                                        // combo-box indices, so the type and year checks below
+                                        // are what separate them from dates. Booleans and other text fail
                                         // the parse and are copied unchanged.
                                         if (long.TryParse(legacyColumn.Value, out ticksValue))
                                         {
@@ -155,20 +155,17 @@ namespace talnenia.Common
                                             // migration for all remaining entries.
                                             var dateTimeValue = new DateTime(ticksValue);
                                             // Year 2001 starts at 631,139,040,000,000,000 ticks,
-                                            // so only numbers at or above that are converted to a
-                                            // date. They are rewritten as a Newtonsoft-serialised
-                                            // DateTime: an ISO 8601 string with the quotes
-                                            // included, so it reads back the same way as dates the
-                                            // new store writes. A smaller number stays as its raw
-                                            // text. For example, an index of 6 is 6 ticks, which
-                                            // falls in year 1, so it is kept as "6".
-                                            if (dateTimeValue.Year > 2000)
+                                            // so only numbers at or above that, for a DateTime
+                                            // property, are converted to a date. They are stored
+                                            // as a DateTime, so they read back the same way as
+                                            // dates the new store writes. A smaller number, or
+                                            // one for another property such as a long that holds
+                                            // ticks, stays as its raw text. For example, an index
+                                            // of 6 is 6 ticks, which falls in year 1, so it is
+                                            // kept as "6".
+                                            if (property.PropertyType == typeof(DateTime) && dateTimeValue.Year > 2000)
                                             {
-                                                // This means that you have another DateTime variable defined below, but for some reason 
-                                                // the format of the date/time timestamps have been changed to match how Newtonsoft stores
-                                                // values...  So, I just copied what Newtonsoft does when creating the formatted date/time
-                                                // string value below!
-                                                results.Add(legacyColumn.Name, JsonConvert.SerializeObject(dateTimeValue));
+                                                results.Add(legacyColumn.Name, dateTimeValue);
                                             }
                                             else
                                             {
@@ -198,6 +195,7 @@ namespace talnenia.Common
                 catch
                 {
                     // Nothing we can do, so we are going to just move on--- user notification (or developer notification) is not warranted.
+                    results.Clear();
                 }
                 finally
                 {

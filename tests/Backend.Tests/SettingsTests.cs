@@ -23,6 +23,7 @@ namespace talnenia.Tests
         {
             Settings.UserData.SSCheckForUpdatesIdx = 5;
             Settings.UserData.SSFullScanDateTime = new DateTime(2024, 5, 6, 7, 8, 9);
+            Settings.UserData.ProxyServerTxt = null;
             Settings.UserData.ProxyServerTxt = "proxy.example.org";
             Settings.AppData.Language = "de";
             Settings.ToolData.SOSnapshot = "snapshot";
@@ -51,14 +52,28 @@ namespace talnenia.Tests
 
             undo.Clear();
             Assert.Equal(0, undo.Count);
-            Assert.Equal(Tuple.Create("t2", "second"), undo.GetAt(0));
-            undo.Remove("t2");
+            Assert.Null(undo.GetAt(0));
         }
 
         [Fact]
         public void TheLegacyUserDatabaseIsMigratedOnce()
         {
             string legacy = Path.Combine(TalneniaFolderPaths.AppDataFolder, ControllerConstants.UserDatabaseName);
+            // A legacy file that fails half way is kept, and nothing of it replaces the settings.
+            Settings.UserData.DontRunEndIdx = 4;
+            Utils.SaveJSONToFile(legacy, new LegacyUserData
+            {
+                UserSettingsTable = new[]
+                {
+                    new NameValueColumns { Name = "TimeFrameFrequencyIndex", Value = "3" },
+                    new NameValueColumns { Name = "TimeFrameFrequencyIndex", Value = "5" }
+                }
+            });
+            var failed = new Common.UserData();
+            Assert.True(File.Exists(legacy));
+            Assert.Equal(4, failed.DontRunEndIdx);
+            Assert.Equal(6, failed.TimeFrameFrequencyIndex);
+
             var scan = new DateTime(2021, 3, 4, 5, 6, 7);
             Utils.SaveJSONToFile(legacy, new LegacyUserData
             {
