@@ -161,9 +161,9 @@ namespace talnenia.Controller
                 // minutes come from those entitlements.
                 InstallerCreateScheduledTasks();
             }
-            catch
+            catch (Exception exception)
             {
-                // Do nothing
+                Log(CommonUtil.GetCurrentMethodName(), exception, LogCategory.Exception, LogPriority.Low, true);
             }
         }
 
@@ -222,7 +222,7 @@ namespace talnenia.Controller
         #region Public Methods
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void Log(string message, LogCategory category, LogPriority priority)
+        public static void Log(string message, LogCategory category, LogPriority priority, bool createBugReport = true)
         {
             // An external logger, when set, takes every message and bypasses the priority filter
             // and bug reports.
@@ -242,9 +242,9 @@ namespace talnenia.Controller
                         {
                             Controller.Logger.Log(message, category, priority);
 
-                            if (priority == LogPriority.High)
+                            if (priority == LogPriority.High && createBugReport)
                             {
-                                // Every High priority message also files a bug report naming
+                                // A High priority message also files a bug report naming
                                 // ActiveCareData.json.
                                 ProductBugReport.CreateBugReport(new Exception(message), message, "ActiveCareData.json", true);
                             }
@@ -280,16 +280,18 @@ namespace talnenia.Controller
 
                         // Exceptions whose message contains this text are skipped entirely.
                         if (ex.Message.Contains("konami")) return;
-                        Log(message, category, priority);
-                        Log(ex.Message, category, priority);
-                        Log(ex.StackTrace, category, priority);
+                        // These entries file no bug report; the one report is filed below.
+                        Log(message, category, priority, false);
+                        Log(ex.Message, category, priority, false);
+                        Log(ex.StackTrace, category, priority, false);
 
                         if (priority == LogPriority.High)
                         {
-                            var stackTrace = new StackTrace(ex, true);
+                            var stackTrace = ex.StackTrace != null ? new StackTrace(ex, true) : new StackTrace(1, true);
 
-                            // The report names the declaring type of the throwing frame, or the
-                            // method signature when that type is null.
+                            // The report names the declaring type of the throwing frame (the
+                            // caller's, when the exception was never thrown), or the method
+                            // signature when that type is null.
                             if (stackTrace.GetFrame(0).GetMethod().ReflectedType != null)
                             {
                                 ProductBugReport.CreateBugReport(ex, message, stackTrace.GetFrame(0).GetMethod().ReflectedType.FullName, isSilent);
@@ -322,8 +324,8 @@ namespace talnenia.Controller
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StartAnApp(string executable, string param, bool waitToFinish = false)
         {
-            // The shared lock serializes launches; waitToFinish is ignored, and the call returns
-            // as soon as the process starts.
+            // The shared lock serializes launches; with waitToFinish the call returns when the
+            // process exits, otherwise as soon as it starts.
             lock (syncLock)
             {
                 try
@@ -333,7 +335,11 @@ namespace talnenia.Controller
                     // "runas" asks Windows to start the program elevated; if the user refuses the
                     // prompt, Process.Start throws and the failure is logged here.
                     startInfo.Verb = "runas";
-                    var process = Process.Start(startInfo);
+                    using (var process = Process.Start(startInfo))
+                    {
+                        if (waitToFinish)
+                            process?.WaitForExit();
+                    }
                 }
                 catch (Exception exception)
                 {

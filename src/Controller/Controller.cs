@@ -173,7 +173,7 @@ namespace talnenia.Controller
 
         /// <summary>
         /// Runs on a thread-pool thread. The timer is dropped before the work so it cannot tick
-        /// again. All exceptions are swallowed.
+        /// again. All exceptions are logged, never thrown.
         /// </summary>
         private void EntitlementTimer_Elapsed(object sender, ElapsedEventArgs e, bool getEntitlement)
         {
@@ -197,8 +197,9 @@ namespace talnenia.Controller
                 EntitlementController.Instance.Initialize(getEntitlement);
                 VerifyScheduledTasks();
             }
-            catch
+            catch (Exception ex)
             {
+                Log(CommonUtil.GetCurrentMethodName(), ex, LogCategory.Exception, LogPriority.Low);
             }
         }
 
@@ -253,9 +254,10 @@ namespace talnenia.Controller
         /// <summary>
         /// With a delegate set, every message goes there unfiltered. Otherwise a message is written
         /// only for High priority, debug logging or the Exception category, and empty messages are
-        /// dropped. High priority also posts a bug report built from the message.
+        /// dropped. High priority also posts a bug report built from the message, unless
+        /// createBugReport is false.
         /// </summary>
-        public static void Log(string message, LogCategory category, LogPriority priority)
+        public static void Log(string message, LogCategory category, LogPriority priority, bool createBugReport = true)
         {
             if (ExternalLogger != null)
             {
@@ -271,7 +273,7 @@ namespace talnenia.Controller
                 if (!string.IsNullOrEmpty(message))
                 {
                     Logger.Log(message, category, priority);
-                    if (priority == LogPriority.High)
+                    if (priority == LogPriority.High && createBugReport)
                     {
                         ProductBugReport.CreateBugReport(new Exception(message), message, "AppDebugLog", true);
                     }
@@ -280,7 +282,8 @@ namespace talnenia.Controller
         }
 
         /// <summary>
-        /// Logs the message, the exception text and the stack trace as three entries. Never throws.
+        /// Logs the message, the exception text and the stack trace as three entries, and posts one
+        /// bug report for High priority. Never throws.
         /// </summary>
         public static void Log(string message, Exception ex, LogCategory category, LogPriority priority, bool isSilent = true)
         {
@@ -305,16 +308,17 @@ namespace talnenia.Controller
                     return;
 
                 // Each entry passes the same filter, so a Low priority Info call writes nothing
-                // unless debug logging is on.
-                Log(message, category, priority);
-                Log(ex.Message, category, priority);
-                Log(ex.StackTrace, category, priority);
+                // unless debug logging is on. The one bug report is posted below.
+                Log(message, category, priority, false);
+                Log(ex.Message, category, priority, false);
+                Log(ex.StackTrace, category, priority, false);
 
-                // The report is classed by the type declaring the top stack frame. If that type is
-                // null, the method's text is used instead.
+                // The report is classed by the type declaring the top stack frame, or the caller's
+                // frame when the exception was never thrown. If that type is null, the method's
+                // text is used instead.
                 if (priority == LogPriority.High)
                 {
-                    var st = new StackTrace(ex, true);
+                    var st = ex.StackTrace != null ? new StackTrace(ex, true) : new StackTrace(1, true);
                     if (st.GetFrame(0).GetMethod().ReflectedType != null)
                         ProductBugReport.CreateBugReport(ex, message, st.GetFrame(0).GetMethod().ReflectedType.FullName, isSilent);
                     else
@@ -340,7 +344,7 @@ namespace talnenia.Controller
 
         /// <summary>
         /// The lock serialises launches. The runas verb asks for elevation, and a failed or
-        /// declined start is logged, not thrown.
+        /// declined start is logged, not thrown. With waitToFinish it returns when the app exits.
         /// </summary>
         public void StartAnApp(string executable, string param, bool waitToFinish = false)
         {
@@ -349,7 +353,11 @@ namespace talnenia.Controller
                 try
                 {
                     var psi = new ProcessStartInfo(executable, param) { WindowStyle = ProcessWindowStyle.Normal, Verb = @"runas" };
-                    Process.Start(psi);
+                    using (Process process = Process.Start(psi))
+                    {
+                        if (waitToFinish)
+                            process?.WaitForExit();
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -328,18 +328,19 @@ namespace talnenia.Controller
         }
 
         /// <summary>
-        /// If the LSA FIPS policy value is 1, it is set to 0 in HKLM. A missing key or value makes
-        /// int.Parse throw. That is logged, and the setting is left unchanged.
+        /// If the LSA FIPS policy value is 1, managed algorithms are allowed for this process only;
+        /// the system policy in HKLM is left as it is. A missing key or value makes int.Parse
+        /// throw. That is logged.
         /// </summary>
         private void EnsureFipsAlgorithm()
         {
             RegistryKey k = null;
             try
             {
-                k = Registry.LocalMachine.OpenSubKey("System\\CurrentControlSet\\Control\\Lsa\\FipsAlgorithmPolicy", true);
+                k = Registry.LocalMachine.OpenSubKey("System\\CurrentControlSet\\Control\\Lsa\\FipsAlgorithmPolicy");
                 if (int.Parse(k?.GetValue("Enabled").ToString()) == 1)
                 {
-                    k?.SetValue("Enabled", 0);
+                    AppContext.SetSwitch("Switch.System.Security.Cryptography.UseLegacyFipsThrow", false);
                 }
                 return;
             }
@@ -1479,11 +1480,14 @@ namespace talnenia.Controller
                 }
                 using (RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
                 {
-                    if (rk.OpenSubKey(regPath) != null)
+                    using (RegistryKey existing = rk.OpenSubKey(regPath))
                     {
-                        return;
+                        if (existing != null)
+                        {
+                            return;
+                        }
                     }
-                    rk?.CreateSubKey(regPath);
+                    rk?.CreateSubKey(regPath)?.Close();
                     using (RegistryKey rkioloself = rk?.OpenSubKey(ApplicationConstants.AppRegistryRootPath, true))
                     {
                         rkioloself?.SetValue(AppLocation, TalneniaFolderPaths.AppLocation);

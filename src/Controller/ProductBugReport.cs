@@ -119,9 +119,13 @@ namespace talnenia.Controller
             string name = string.Empty;
             try
             {
-                var objOs = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem").Get().OfType<ManagementObject>().Select(x => x.GetPropertyValue("Caption")).FirstOrDefault();
-                if (objOs != null)
-                    name = objOs.ToString();
+                using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem"))
+                using (var results = searcher.Get())
+                {
+                    var objOs = results.OfType<ManagementObject>().Select(x => x.GetPropertyValue("Caption")).FirstOrDefault();
+                    if (objOs != null)
+                        name = objOs.ToString();
+                }
             }
             catch
             {
@@ -140,9 +144,11 @@ namespace talnenia.Controller
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
-                if (rk == null) return "";
-                return (string)rk.GetValue(key) ?? "";
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    if (rk == null) return "";
+                    return (string)rk.GetValue(key) ?? "";
+                }
             }
             catch { return ""; }
         }

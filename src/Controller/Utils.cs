@@ -681,12 +681,14 @@ namespace talnenia.Controller
             bool isRunning = false;
             try
             {
-                ServiceController serviceController = new ServiceController(serviceName);
-                if (serviceController != null)
+                using (ServiceController serviceController = new ServiceController(serviceName))
                 {
-                    // An unknown service name makes Status throw. That is logged and reported as
-                    // not running.
-                    isRunning = serviceController.Status.Equals(ServiceControllerStatus.Running);
+                    if (serviceController != null)
+                    {
+                        // An unknown service name makes Status throw. That is logged and reported as
+                        // not running.
+                        isRunning = serviceController.Status.Equals(ServiceControllerStatus.Running);
+                    }
                 }
             }
             catch (Exception e)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using Microsoft.Win32;
 using talnenia.Common;
 using talnenia.Controller;
 using talnenia.Controller.SQLite;
@@ -36,6 +37,7 @@ namespace talnenia.Tests
         public readonly ReplacementServer Server;
         public readonly string Host;
         public readonly int FirstUseActivationCode;
+        public const string FipsPolicy = @"System\CurrentControlSet\Control\Lsa\FipsAlgorithmPolicy";
 
         public BackendFixture()
         {
@@ -67,6 +69,7 @@ namespace talnenia.Tests
             Utils.SaveJSONToFile(Path.Combine(CoreFolder, ControllerConstants.AppDatabaseName), new EntitlementData { EntitlementResponse = Licence(), HostUrl = Host });
             File.WriteAllText(Path.Combine(DataFolder, ControllerConstants.AppDatabaseName), "not an AppDB");
 
+            Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + FipsPolicy, "Enabled", 1);
             var first = EntitlementController.Instance;
             FirstUseActivationCode = Settings.AppData.ActivationErrorCode;
         }
@@ -177,6 +180,7 @@ namespace talnenia.Tests
         {
             Controller.Controller.Instance.Dispose();
             Server.Stop();
+            Registry.LocalMachine.DeleteSubKeyTree(FipsPolicy, false);
         }
     }
 }

@@ -95,6 +95,15 @@ namespace talnenia.Tests
             fixture.Entitle(new Dictionary<EntitlementFeatureType, object> { { EntitlementFeatureType.SendBugReport, true } });
             ProductBugReport.CreateBugReport(new Exception("boom-" + id), "message", "Class", true);
             Controller.Controller.Log("high-" + id, LogCategory.Info, LogPriority.High);
+            try
+            {
+                throw new InvalidOperationException("caught-" + id);
+            }
+            catch (Exception ex)
+            {
+                Controller.Controller.Log("logged", ex, LogCategory.Exception, LogPriority.High);
+            }
+            Controller.Controller.Log("never-" + id, new Exception("not thrown"), LogCategory.Exception, LogPriority.High);
             fixture.Entitle();
 
             string line = Array.Find(BugReports().Split('\n'), l => l.Contains("boom-" + id));
@@ -107,6 +116,12 @@ namespace talnenia.Tests
             Assert.Equal(Settings.AppData.MACAddress, (string)product["InstallationID"]);
             Assert.Equal(BackendFixture.SmProductId.ToString(), (string)product["ProductCode"]);
             Assert.Contains("high-" + id, BugReports());
+
+            // One report for one logged exception, classed by the caller when it was never thrown.
+            string[] reports = BugReports().Split('\n');
+            Assert.Single(reports, l => l.Contains("caught-" + id));
+            var never = JObject.Parse((string)JObject.Parse(Assert.Single(reports, l => l.Contains("never-" + id)))["HeaderInfo"]);
+            Assert.StartsWith(typeof(LoggingTests).FullName + ":::", (string)never["ExceptionClass"]);
         }
     }
 }

@@ -43,6 +43,8 @@ namespace talnenia.Tests
                 Assert.Contains("systemmechanic.exe", (string[])root.GetValue("RegisteredApps"));
             }
             Assert.Equal(11001, Registry.GetValue(@"HKEY_CURRENT_USER\" + emulation, AppDomain.CurrentDomain.FriendlyName, null));
+            // The first use reads the system's FIPS policy and never turns it off.
+            Assert.Equal(1, Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + BackendFixture.FipsPolicy, "Enabled", null));
 
             Assert.True(BackendFixture.WaitFor(() => fixture.StubCalls().Contains("ActiveSync.exe -app SystemMechanic.exe -checkforupdate -activesync")));
             Assert.True(BackendFixture.WaitFor(() => fixture.StubCalls().Contains("schtasks /Change /TN talneniaActiveSync /RI 1440")));
@@ -59,10 +61,13 @@ namespace talnenia.Tests
 
             string marker = Path.Combine(fixture.Folder, "started-app.txt");
             string script = Path.Combine(fixture.Folder, "app.sh");
-            File.WriteAllText(script, "#!/bin/sh\necho \"$@\" > " + marker + "\n");
+            File.WriteAllText(script, "#!/bin/sh\nsleep 1\necho \"$@\" > " + marker + "\n");
             BackendFixture.Run("chmod", "+x " + script);
             Controller.Controller.Instance.StartAnApp(script, "one two");
+            Assert.False(File.Exists(marker));
             Assert.True(BackendFixture.WaitFor(() => File.Exists(marker) && File.ReadAllText(marker).Trim() == "one two"));
+            Controller.Controller.Instance.StartAnApp(script, "three", true);
+            Assert.Equal("three", File.ReadAllText(marker).Trim());
 
             Controller.Controller.Instance.StartAnApp(Path.Combine(fixture.Folder, "missing-app"), "");
         }

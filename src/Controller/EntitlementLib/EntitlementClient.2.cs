@@ -100,8 +100,13 @@ namespace talnenia.Controller.EntitlementLib
             else
             {
                 // With no LogEvent subscriber, each message is appended as one line to
-                // _ECErrors.txt in the company folder on the desktop.
-                System.IO.File.AppendAllText(DesktopPath.DesktopFolder + TalneniaFolderPaths.CompanyNameFolder + "\\" + "_ECErrors.txt", message + "\r\n");
+                // _ECErrors.txt in the company folder on the desktop. A failed append is dropped,
+                // so it never ends the calling thread.
+                try
+                {
+                    System.IO.File.AppendAllText(DesktopPath.DesktopFolder + TalneniaFolderPaths.CompanyNameFolder + "\\" + "_ECErrors.txt", message + "\r\n");
+                }
+                catch { }
             }
             
         }

@@ -117,14 +117,20 @@ namespace talnenia.Controller.EntitlementLib
 
         /// <summary>
         /// Goes to EntitlementManager.LogEvent when one is set, otherwise appends a line to a file
-        /// under ProgramData.
+        /// under ProgramData. A failed append is dropped, so it never ends the calling thread.
         /// </summary>
         public static void WriteLog(string message)
         {
             if (EntitlementManager.LogEvent != null)
                 EntitlementManager.LogEvent(message);
             else
-                System.IO.File.AppendAllText(@"C:\ProgramData\" + TalneniaFolderPaths.CompanyNameFolder + @"\logs\EntitlementLog.txt", message + "\r\n");
+            {
+                try
+                {
+                    System.IO.File.AppendAllText(@"C:\ProgramData\" + TalneniaFolderPaths.CompanyNameFolder + @"\logs\EntitlementLog.txt", message + "\r\n");
+                }
+                catch { }
+            }
         }
 
         public void Request(String key, Object data)

@@ -138,12 +138,11 @@ namespace talnenia.Controller.EntitlementLib
         }
 
         /// <summary>
-        /// Runs as a sync request, so its reply goes to no handler and UninstallEvent is not raised
-        /// by this call.
+        /// The reply goes to OnUninstallReceived, which raises UninstallEvent.
         /// </summary>
         public void Uninstall(EntitlementRequest request)
         {
-            EntitlementClient.Instance.SyncRequest(MessageKey.UNINSTALL_KEY, request);
+            EntitlementClient.Instance.Request(MessageKey.UNINSTALL_KEY, request);
         }
 
         public void GetRegistrationToken(EntitlementRequest request)
