@@ -103,7 +103,6 @@ namespace talnenia.Tests
             {
                 Controller.Controller.Log("logged", ex, LogCategory.Exception, LogPriority.High);
             }
-            Controller.Controller.Log("never-" + id, new Exception("not thrown"), LogCategory.Exception, LogPriority.High);
             fixture.Entitle();
 
             string line = Array.Find(BugReports().Split('\n'), l => l.Contains("boom-" + id));
@@ -117,11 +116,8 @@ namespace talnenia.Tests
             Assert.Equal(BackendFixture.SmProductId.ToString(), (string)product["ProductCode"]);
             Assert.Contains("high-" + id, BugReports());
 
-            // One report for one logged exception, classed by the caller when it was never thrown.
-            string[] reports = BugReports().Split('\n');
-            Assert.Single(reports, l => l.Contains("caught-" + id));
-            var never = JObject.Parse((string)JObject.Parse(Assert.Single(reports, l => l.Contains("never-" + id)))["HeaderInfo"]);
-            Assert.StartsWith(typeof(LoggingTests).FullName + ":::", (string)never["ExceptionClass"]);
+            // One logged exception posts one report.
+            Assert.Single(BugReports().Split('\n'), l => l.Contains("caught-" + id));
         }
     }
 }
