@@ -474,15 +474,15 @@ namespace talnenia.Controller
 
             for (int i = 0; i < apps.Length; i++)
             {
-                var tmp = new EntitlementRequest();
-                tmp.SerialNumber = "";
-                tmp.LanguageCode = System.Threading.Thread.CurrentThread.CurrentUICulture.Name;
-                tmp.ProductId = new Guid(apps[i].ProductId);
-                tmp.ECommId = new Guid(apps[i].ECommId);
-                tmp.ApplicationId = apps[i].ApplicationId;
-                tmp.ProductVersion = apps[i].Version;
+                var productRequest = new EntitlementRequest();
+                productRequest.SerialNumber = "";
+                productRequest.LanguageCode = System.Threading.Thread.CurrentThread.CurrentUICulture.Name;
+                productRequest.ProductId = new Guid(apps[i].ProductId);
+                productRequest.ECommId = new Guid(apps[i].ECommId);
+                productRequest.ApplicationId = apps[i].ApplicationId;
+                productRequest.ProductVersion = apps[i].Version;
 
-                entitlementRequest.ProductRequest.Add(tmp);
+                entitlementRequest.ProductRequest.Add(productRequest);
             }
 
             CreateNewEntitlement(host, entitlementRequest);
@@ -628,7 +628,7 @@ namespace talnenia.Controller
             try
             {
                 EntitlementResponseMessage erm = null;
-                EntitlementResponseMessage erm2 = null; // parent product erm
+                EntitlementResponseMessage parentErm = null;
                 EntitlementResponseMessage responseMsg = entResMsg.Item;
                 if (responseMsg.ProductResponse != null && responseMsg.ProductResponse.Count > 0)
                 {
@@ -637,7 +637,7 @@ namespace talnenia.Controller
                         if (item.ApplicationId.Equals(m_CurrentProductEntitlement.ApplicationId))
                             erm = item;
                         if (item.ApplicationId.Equals(m_ParentProductEntitlement.ApplicationId))
-                            erm2 = item;
+                            parentErm = item;
                     }
 
                 }
@@ -645,7 +645,7 @@ namespace talnenia.Controller
                 {
                     return;
                 }
-                if (erm == null || erm2 == null)
+                if (erm == null || parentErm == null)
                     return;
                 
                 var oldSN = SerialNumber;
@@ -658,7 +658,7 @@ namespace talnenia.Controller
                 }
 
                 UpdateUserDatabase(erm, false);
-                UpdateUserDatabase(erm2, false);
+                UpdateUserDatabase(parentErm, false);
 
                 // A response with no SDK profile id would overwrite the known one on save, so the
                 // existing id is carried into both the product entry and the outer message.
@@ -671,7 +671,7 @@ namespace talnenia.Controller
                 // The comparisons run against the entitlements still held in memory, so they must
                 // happen before the stored response is replaced and the clerks reloaded.
                 bool bEntEqual = IsEntitlementEqual(erm, m_CurrentProductEntitlement);
-                bool bEntEqual2 = IsEntitlementEqual(erm2, m_ParentProductEntitlement);
+                bool bParentEntEqual = IsEntitlementEqual(parentErm, m_ParentProductEntitlement);
                 bool bListEqual = IsEntitlementListEqual(responseMsg, EntitlementFeaturesClerk.EntitlementResponse);
 
                 AppDBController.Instance.EntitlementData.EntitlementResponse = responseMsg;
@@ -684,7 +684,7 @@ namespace talnenia.Controller
                 // activation does not raise it here.
                 if (!String.IsNullOrEmpty(oldSN))
                 {
-                    if (!bEntEqual || !bEntEqual2 || !bListEqual)
+                    if (!bEntEqual || !bParentEntEqual || !bListEqual)
                     {
                         this.ProductChangedEvent?.Invoke(null, new EventArgs<object>(new object()));
                     }
@@ -767,9 +767,9 @@ namespace talnenia.Controller
         {
             try
             {
-                var er2 = entResMsg.Item;
-                AppDBController.Instance.EntitlementData.SDKProfile = er2.SDKProfile;
-                AppDBController.Instance.EntitlementData.EntitlementResponse.SDKProfileId = er2.SDKProfileId;
+                var profileResponse = entResMsg.Item;
+                AppDBController.Instance.EntitlementData.SDKProfile = profileResponse.SDKProfile;
+                AppDBController.Instance.EntitlementData.EntitlementResponse.SDKProfileId = profileResponse.SDKProfileId;
                 AppDBController.Instance.SaveEntitlementData(this.DBFileName);
 
                 if (taskSource != null)
@@ -1031,9 +1031,9 @@ namespace talnenia.Controller
         {
             try
             {
-                string tmp = entitlementResponse.Item.RegistrationToken.ToString();
+                string token = entitlementResponse.Item.RegistrationToken.ToString();
                 UpdateUserDatabase(entitlementResponse.Item);
-                taskSource.TrySetResult(tmp);
+                taskSource.TrySetResult(token);
             }
             catch (Exception exc)
             {
@@ -1398,10 +1398,9 @@ namespace talnenia.Controller
                 Controller.Log("ReloadClerk: GUID " + appId.ToString(), LogCategory.Info, LogPriority.Low);
 
                 AppDBController.Instance.ReloadEntitlement();
-                EntitlementClerk entitlementClerk = new EntitlementClerk(AppDBController.Instance.EntitlementData.EntitlementResponse);
-                EntitlementFeaturesClerk = entitlementClerk;
+                EntitlementFeaturesClerk = new EntitlementClerk(AppDBController.Instance.EntitlementData.EntitlementResponse);
 
-                Guid referringAppId = new Guid("00000000-0000-0000-0000-000000000000");
+                Guid referringAppId = Guid.Empty;
                 foreach (EntitlementResponseMessage entitlementResponse in AppDBController.Instance.EntitlementData.EntitlementResponse.ProductResponse)
                 {
                     if (entitlementResponse.ApplicationId.Equals(appId))
@@ -1756,7 +1755,7 @@ namespace talnenia.Controller
                     }
                 }
 
-                var tmp = new EntitlementRequest
+                var productRequest = new EntitlementRequest
                 {
                     MACAddress = m_MACAddress,
                     EmailAddress = email,
@@ -1773,7 +1772,7 @@ namespace talnenia.Controller
                     ApplicationId = erm.ApplicationId
                 };
 
-                entitlementRequest.ProductRequest.Add(tmp);
+                entitlementRequest.ProductRequest.Add(productRequest);
             }
             return entitlementRequest;
         }
@@ -2357,9 +2356,9 @@ namespace talnenia.Controller
         {
             get { return IsFeatureEnabled(EntitlementFeatureType.ShowPGFreeRecommendation); }
         }
-        public static string GetFeature(EntitlementFeatureType futureType)
+        public static string GetFeature(EntitlementFeatureType featureType)
         {
-            return EntitlementFeaturesClerk.GetFeatureEntitlement(futureType);
+            return EntitlementFeaturesClerk.GetFeatureEntitlement(featureType);
         }
 
         public static int InstallType
