@@ -82,14 +82,14 @@ namespace talnenia.Controller.EntitlementLib
 
         private IPayload ProcessPayloadRequest(String key, Object data)
         {
-            Message responseMessage = new Message
+            Message requestMessage = new Message
             {
                 Key = key,
                 Data = data
             };
 
             Payload payload = new Payload();
-            ((IPayload)payload).Messages.Add(responseMessage);
+            payload.Messages.Add(requestMessage);
 
             //get endpoint
             var url = "https://" + _host;

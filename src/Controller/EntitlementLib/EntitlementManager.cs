@@ -156,8 +156,7 @@ namespace talnenia.Controller.EntitlementLib
         /// </summary>
         public EntitlementResponseMessage GetEntitlementResponse(Object responseData)
         {
-            EntitlementResponseMessage entitlementResponse = ((JObject)responseData).ToObject<EntitlementResponseMessage>();
-            return entitlementResponse;
+            return ((JObject)responseData).ToObject<EntitlementResponseMessage>();
         }
 
         /// <summary>
@@ -202,8 +201,8 @@ namespace talnenia.Controller.EntitlementLib
 
         private void OnTUDsReceived(Object responseData)
         {
-            TUDResponse entitlementResponse = ((JObject)responseData).ToObject<TUDResponse>();
-            GetTUDsEvent?.Invoke(this, new EventArgs<TUDResponse>(entitlementResponse));
+            TUDResponse tudResponse = ((JObject)responseData).ToObject<TUDResponse>();
+            GetTUDsEvent?.Invoke(this, new EventArgs<TUDResponse>(tudResponse));
         }
 
         private void OnUninstallReceived(Object responseData)
