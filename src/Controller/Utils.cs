@@ -373,21 +373,20 @@ namespace talnenia.Controller
         /// <summary>
         /// This function checks whether following toaster should be shown at this period.
         /// </summary>
-        public static bool ToasterNextStart(int blackoutMinues)
+        public static bool ToasterNextStart(int blackoutMinutes)
         {
             // Zero blackout suppresses toasters for 3 days (4320 minutes) and returns false. A
             // nonzero value returns true at most once per blackout window.
-            if (blackoutMinues != 0)
+            if (blackoutMinutes != 0)
             {
                 DateTime toasterNextStartDate = Settings.AppData.ToasterNextStartDateTimeString;
                 if (toasterNextStartDate != DateTime.MinValue)
                 {
-                    DateTime nextTime = toasterNextStartDate;
-                    if (Utils.DateTimeNow >= nextTime)
+                    if (Utils.DateTimeNow >= toasterNextStartDate)
                     {
                         // Each successful check restarts the window from now. A negative blackout
                         // sets the next start in the past, so the next call passes too.
-                        Settings.AppData.ToasterNextStartDateTimeString = Utils.DateTimeNow.AddMinutes(blackoutMinues);
+                        Settings.AppData.ToasterNextStartDateTimeString = Utils.DateTimeNow.AddMinutes(blackoutMinutes);
                         return true;
                     }
                     return false;
@@ -396,7 +395,7 @@ namespace talnenia.Controller
                 {
                     // The first call, with no stored time, shows immediately and starts the
                     // window.
-                    Settings.AppData.ToasterNextStartDateTimeString = Utils.DateTimeNow.AddMinutes(blackoutMinues);
+                    Settings.AppData.ToasterNextStartDateTimeString = Utils.DateTimeNow.AddMinutes(blackoutMinutes);
                     return true;
                 }
             }
@@ -668,8 +667,8 @@ namespace talnenia.Controller
             {
                 if (size >= ByteSizes[i])
                 {
-                    double size1 = Math.Round((double)(size.Value / (double)(ByteSizes[i] >= OneKb ? ByteSizes[i] : 1)), 2);
-                    retinfo = string.Format("{0} {1}", size1, ResourceUtil.ByteStringFormats[i]);
+                    double sizeInUnit = Math.Round(size.Value / (double)(ByteSizes[i] >= OneKb ? ByteSizes[i] : 1), 2);
+                    retinfo = string.Format("{0} {1}", sizeInUnit, ResourceUtil.ByteStringFormats[i]);
                     break;
                 }
             }
@@ -900,9 +899,9 @@ namespace talnenia.Controller
             MemoryStream ms = new MemoryStream();
             // leaveOpen is true so ms stays readable after the gzip stream is disposed. Disposing
             // it writes the gzip footer, so the copy out of ms has to happen after this block.
-            using (GZipStream msg = new GZipStream(ms, CompressionMode.Compress, true))
+            using (GZipStream zip = new GZipStream(ms, CompressionMode.Compress, true))
             {
-                msg.Write(bytestxt, 0, bytestxt.Length);
+                zip.Write(bytestxt, 0, bytestxt.Length);
             }
 
             ms.Position = 0;
@@ -942,12 +941,12 @@ namespace talnenia.Controller
                 byte[] buffer = new byte[msgLength];
 
                 ms.Position = 0;
-                using (GZipStream msg = new GZipStream(ms, CompressionMode.Decompress))
+                using (GZipStream zip = new GZipStream(ms, CompressionMode.Decompress))
                 {
                     int totalRead = 0;
                     while (totalRead < buffer.Length)
                     {
-                        int read = msg.Read(buffer, totalRead, buffer.Length - totalRead);
+                        int read = zip.Read(buffer, totalRead, buffer.Length - totalRead);
                         if (read <= 0)
                         {
                             break;
