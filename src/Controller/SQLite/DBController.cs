@@ -62,14 +62,15 @@ namespace talnenia.Controller.SQLite
 
         #region Public Member(s)
 
-        static System.Threading.Mutex AppDB;
+        static System.Threading.Mutex AppDBMutex;
         private static AppDBController CreateInstance()
         {
-            // AppDB is only set here, so Instance must exist before the static GetEntitlementData
-            // is called. The named mutex is shared by every process using the same name.
-            if(!System.Threading.Mutex.TryOpenExisting(ControllerConstants.AppDatabaseName,out AppDB))
+            // AppDBMutex is only set here, so Instance must exist before the static
+            // GetEntitlementData is called. The named mutex is shared by every process using the
+            // same name.
+            if(!System.Threading.Mutex.TryOpenExisting(ControllerConstants.AppDatabaseName,out AppDBMutex))
             {
-                AppDB = new System.Threading.Mutex(false, ControllerConstants.AppDatabaseName);
+                AppDBMutex = new System.Threading.Mutex(false, ControllerConstants.AppDatabaseName);
             }
             AppDBController appDBController = new AppDBController();
             appDBController.CreateEntitlementData();
@@ -144,8 +145,7 @@ namespace talnenia.Controller.SQLite
 
             try
             {
-                EntitlementResponseMessage response = JsonConvert.DeserializeObject<EntitlementResponseMessage>(entitlementStr);
-                return response;
+                return JsonConvert.DeserializeObject<EntitlementResponseMessage>(entitlementStr);
             }
             catch { }
             return null;
@@ -160,20 +160,19 @@ namespace talnenia.Controller.SQLite
             try
             {
                 // The mutex is held only for the file read, and parsing happens after release.
-                AppDB.WaitOne();
+                AppDBMutex.WaitOne();
                 data = Utils.ReadJSONFromFile(fileName);
             }
             finally
             {
-                AppDB.ReleaseMutex();
+                AppDBMutex.ReleaseMutex();
             }
 
             if (data != null)
             {
                 try
                 {
-                    EntitlementData response = JsonConvert.DeserializeObject<EntitlementData>(data);
-                    return response;
+                    return JsonConvert.DeserializeObject<EntitlementData>(data);
                 }
                 catch { }
             }
@@ -190,12 +189,12 @@ namespace talnenia.Controller.SQLite
             {
                 // Uses the same mutex as the read, so a read never sees a half-written file from
                 // another process.
-                AppDB.WaitOne();
+                AppDBMutex.WaitOne();
                 Utils.SaveJSONToFile(fileName, EntitlementData);
             }
             finally
             {
-                AppDB.ReleaseMutex();
+                AppDBMutex.ReleaseMutex();
             }
         }
 
