@@ -223,7 +223,6 @@ namespace talnenia.Common
             {
                 try
                 {
-                    var legacy = new LegacyUserData();
                     string fileName = Path.Combine(AppProperties.Instance.AppDataFolder, ControllerConstants.UserDatabaseName);
 
                     if (File.Exists(fileName))

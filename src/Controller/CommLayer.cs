@@ -102,11 +102,9 @@ namespace talnenia.Controller
             Stream stream = null;
             try
             {
-                byte[] dataAsBytes = null;
-
                 // ASCII turns non-ASCII characters into '?'. ContentLength is set from the byte
                 // count, so it matches the body sent.
-                dataAsBytes = Encoding.ASCII.GetBytes(data);
+                byte[] dataAsBytes = Encoding.ASCII.GetBytes(data);
                 request.ContentLength = dataAsBytes.Length;
                 stream = request.GetRequestStream();
                 stream.Write(dataAsBytes, 0, dataAsBytes.Length);

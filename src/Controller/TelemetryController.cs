@@ -73,13 +73,12 @@ namespace talnenia.Controller
         public async void SendFeedback(string Message, string email = "")
         {
             IFeedbackThread thread = HockeyClient.Current.CreateFeedbackThread();
-            var e = email;
             // An empty or null address falls back to the entitlement email.
-            if (String.IsNullOrEmpty(e))
+            if (String.IsNullOrEmpty(email))
             {
-                e = m_email;
+                email = m_email;
             }
-            await thread.PostFeedbackMessageAsync(Message, e, m_productName + " Feedback");
+            await thread.PostFeedbackMessageAsync(Message, email, m_productName + " Feedback");
         }
 
         public async Task<bool> CheckForUpdates(bool ShowUI = true)
