@@ -7,8 +7,8 @@ using talnenia.Controller;
 namespace talnenia.Example
 {
     /// <summary>
-    /// Does what a front end does at start-up, then calls each job once and prints what it gave
-    /// back. Usage: mono Example.exe PORT (the replacement server's port on localhost).
+    /// Does what a front end does at start-up, then makes each of its main calls once and prints
+    /// what each gave back. Usage: mono Example.exe PORT (the replacement server's port on localhost).
     /// </summary>
     public static class Program
     {
