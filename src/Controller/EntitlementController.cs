@@ -428,8 +428,7 @@ namespace talnenia.Controller
         {
             if (m_CurrentProductEntitlement == null)
                 return "";
-            string productName;
-            productName = ProductName;
+            string productName = ProductName;
             if (Controller.IsBetaVersion)
             {
                 productName = productName + " BETA";
@@ -1610,8 +1609,7 @@ namespace talnenia.Controller
         /// </summary>
         private EntitlementRequest CreateEntitlementRequest()
         {
-            string language;
-            language = Settings.AppData.Language;
+            string language = Settings.AppData.Language;
             if (string.IsNullOrEmpty(language))
             {
                 language = Thread.CurrentThread.CurrentUICulture.Name;
@@ -1675,8 +1673,7 @@ namespace talnenia.Controller
             string p360SerialNumber = "";
             foreach (EntitlementResponseMessage erm in AppDBController.Instance.EntitlementData.EntitlementResponse.ProductResponse)
             {
-                string language;
-                language = Settings.AppData.Language;
+                string language = Settings.AppData.Language;
                 if (string.IsNullOrEmpty(language))
                 {
                     language = Thread.CurrentThread.CurrentUICulture.Name;
